@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using VnlUtilsNET;
+using GalleniaUtilsNET;
 
 namespace PidUpdaterLib
 {
