@@ -206,7 +206,7 @@ namespace PidUpdaterLib
                         log.Log("Property: {0}\r\n", args[3]);
                     }
 
-                    if (IniUtils.WriteValue(args[2], prop, null, args[1]))
+                    if (IniUtils.WriteValue(GalleniaUtils.StripDoubleQuotes(args[2]), prop, null, GalleniaUtils.StripDoubleQuotes(args[1])))
                     {
                         log.Log("Successfuly delete {0} in INI file.\r\n", varType);
                         return UpdateResult.Success;
@@ -246,7 +246,7 @@ namespace PidUpdaterLib
                     // The value runs from the fifth token to the end of the expanded command, so
                     // spaces inside it are kept. For example, "updateini a.ini S P x y" writes "x
                     // y".
-                    int offset = cmd.IndexOf(args[4]);
+                    int offset = TokenOffset(cmd, 4);
                     string value = cmd.Substring(offset);
 
                     string section = GalleniaUtils.StripDoubleQuotes(args[2]);
@@ -299,7 +299,7 @@ namespace PidUpdaterLib
                     {
                         // The value is cut from the raw, unexpanded command so that SetVariable
                         // expands it exactly once.
-                        int offset = command.IndexOf(args[2]);
+                        int offset = TokenOffset(command, 2);
                         varValue = command.Substring(offset);
                     }
 
@@ -408,7 +408,7 @@ namespace PidUpdaterLib
         /// </summary>
         private UpdateResult ExternalCommand()
         {
-            Process p;
+            Process p = null;
             try
             {
                 p = new Process();
@@ -417,7 +417,7 @@ namespace PidUpdaterLib
                 if (args.Count > 1)
                 {
                     string cmd = ExpandVariables(command);
-                    int offset = cmd.IndexOf(args[1]);
+                    int offset = TokenOffset(cmd, 1);
                     p.StartInfo.Arguments = cmd.Substring(offset);
                 }
 
@@ -502,6 +502,13 @@ namespace PidUpdaterLib
             catch (Exception)
             {
                 return UpdateResult.Error;
+            }
+            finally
+            {
+                if (p != null)
+                {
+                    p.Dispose();
+                }
             }
         }
 
@@ -662,6 +669,7 @@ namespace PidUpdaterLib
         /// </summary>
         private UpdateResult StartService()
         {
+            ServiceController sc = null;
             try
             {
                 if (args.Count < 2)
@@ -683,7 +691,7 @@ namespace PidUpdaterLib
                     }
                 }
 
-                ServiceController sc = new ServiceController();
+                sc = new ServiceController();
                 sc.ServiceName = serviceName;
 
                 if (sc.Status != ServiceControllerStatus.Running)
@@ -735,6 +743,10 @@ namespace PidUpdaterLib
             catch (Exception ex)
             {
                 log.Log("Exception while trying to start service: {0}\r\n", ex.Message);
+                if (sc != null)
+                {
+                    sc.Close();
+                }
                 return UpdateResult.Error;
             }
         }
@@ -742,6 +754,20 @@ namespace PidUpdaterLib
         internal string GetLastErrorMessage()
         {
             return lastError;
+        }
+
+        /// <summary>
+        /// Where token index starts in str, searched from the end of the token before it, so that
+        /// a token whose text also occurs earlier in the command is found at its own place.
+        /// </summary>
+        private int TokenOffset(string str, int index)
+        {
+            int offset = 0;
+            for (int i = 0; i < index; i++)
+            {
+                offset = str.IndexOf(args[i], offset) + args[i].Length;
+            }
+            return str.IndexOf(args[index], offset);
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace PidUpdaterLib
 
             if (args.Length > 0 && args[0].Length > 0)
             {
-                if (Directory.Exists(Path.GetDirectoryName(args[0])))
+                if (Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(args[0]))))
                 {
                     if (File.Exists(args[0]))
                     {

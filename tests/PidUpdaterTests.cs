@@ -150,10 +150,12 @@ namespace PidUpdaterLib.Tests
         [Fact]
         public void RunsProgramWithArgumentsInWorkingDirectory()
         {
-            AddUpdate("Prog", "NONE", "Command=/bin/sh -c \"echo ran > ran.txt\"\nWorkingDirectory=" + dir);
+            AddUpdate("Prog", "NONE", "Command=/bin/sh -c \"echo ran > ran.txt\"\nWorkingDirectory=" + dir,
+                "Command=/bin/mkdir bin\nSuccessExitCode=0\nWorkingDirectory=" + dir);
 
             Assert.Equal(0, Run(updateIni));
             Assert.Equal("ran", Text("ran.txt"));
+            Assert.True(Directory.Exists(Path.Combine(dir, "bin")));
         }
 
         [Fact]
@@ -179,11 +181,12 @@ namespace PidUpdaterLib.Tests
             Environment.SetEnvironmentVariable("PIDUPDATER_TEST", "from-env");
             AddUpdate("Vars", "NONE",
                 "Command=set GREETING hello world",
-                "Command=/bin/sh -c \"echo GREETING %PIDUPDATER_TEST% $PDIFILEFOLDER$ $PDIUPDATERFOLDER$ $VAMCLIENTFOLDER$ > vars.txt\"\nWorkingDirectory=$PDIFILEFOLDER$");
+                "Command=set UNIT s",
+                "Command=/bin/sh -c \"echo GREETING UNIT %PIDUPDATER_TEST% $PDIFILEFOLDER$ $PDIUPDATERFOLDER$ $VAMCLIENTFOLDER$ > vars.txt\"\nWorkingDirectory=$PDIFILEFOLDER$");
 
             Assert.Equal(0, Run(updateIni));
             string bin = AppContext.BaseDirectory.TrimEnd('/');
-            Assert.Equal("hello world from-env " + dir + " " + bin + " " + bin, Text("vars.txt"));
+            Assert.Equal("hello world s from-env " + dir + " " + bin + " " + bin, Text("vars.txt"));
         }
 
         [Fact]
@@ -193,13 +196,15 @@ namespace PidUpdaterLib.Tests
             AddUpdate("Ini", "NONE",
                 "Command=updateini \"$PDIFILEFOLDER$/app.ini\" \"My Section\" Key Hello there",
                 "Command=updateini $PDIFILEFOLDER$/app.ini OTHER keep Kept",
-                "Command=deleteini $PDIFILEFOLDER$/app.ini Other Gone",
+                "Command=updateini $PDIFILEFOLDER$/app.ini Other Name app",
+                "Command=deleteini \"$PDIFILEFOLDER$/app.ini\" \"Other\" Gone",
                 "Command=deleteini $PDIFILEFOLDER$/app.ini Drop");
 
             Assert.Equal(0, Run(updateIni));
             IniUtils ini = new IniUtils(Path.Combine(dir, "app.ini"));
             Assert.Equal("Hello there", ini.ReadValue("My Section", "Key"));
             Assert.Equal("Kept", ini.ReadValue("Other", "Keep"));
+            Assert.Equal("app", ini.ReadValue("Other", "Name"));
             Assert.Equal("", ini.ReadValue("Other", "Gone"));
             Assert.DoesNotContain("Drop", Text("app.ini"));
         }
