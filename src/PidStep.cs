@@ -569,7 +569,7 @@ namespace PidUpdaterLib
                     Process[] processes = Process.GetProcessesByName(process);
                     if (processes != null && processes.Length > 0)
                     {
-                        if (processes.Length > 1 && mustBeUnique != false)
+                        if (processes.Length > 1 && mustBeUnique)
                         {
                             log.Log(false, " Error, found {0} {1} processes running and 'unique' was specified.\r\n", processes.Length, process);
                             retval = UpdateResult.Error;

@@ -90,7 +90,6 @@ namespace PidUpdaterLib
         /// </summary>
         public UpdateResult Run()
         {
-            string exceptionMessage = string.Empty;
             UpdateResult retval;
             int stepIndex = 0;
 
@@ -122,8 +121,7 @@ namespace PidUpdaterLib
                 }
                 else
                 {
-                    exceptionMessage = "Failed to parse the PID file.";
-                    log.Log(exceptionMessage + "\r\n");
+                    log.Log("Failed to parse the PID file.\r\n");
                     retval = UpdateResult.Error;
                 }
             }
