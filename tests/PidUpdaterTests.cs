@@ -96,7 +96,7 @@ namespace PidUpdaterLib.Tests
             AddUpdate("PatchB", "NONE", "Command=set A b");
             long length = AppLogLength();
 
-            Assert.Equal(0, Run(updateIni));
+            Assert.Equal((int)UpdateResult.Success, Run(updateIni));
 
             Assert.Equal("INSTALLED", Value("PatchA", "Installed"));
             Assert.NotEqual("", Value("PatchA", "InstalledDate"));
@@ -112,12 +112,12 @@ namespace PidUpdaterLib.Tests
         public void NoArgumentOrNothingToInstallExitsOne()
         {
             long length = AppLogLength();
-            Assert.Equal(1, Run());
+            Assert.Equal((int)UpdateResult.SuccessButWithNoUpdates, Run());
             Assert.Contains("Update.ini file not specified", AppLogAfter(length));
 
             AddUpdate("Done", "INSTALLED", "Command=exit");
             length = AppLogLength();
-            Assert.Equal(1, Run(updateIni));
+            Assert.Equal((int)UpdateResult.SuccessButWithNoUpdates, Run(updateIni));
             Assert.Contains("Nothing to update. Exiting.", AppLogAfter(length));
         }
 
@@ -129,7 +129,7 @@ namespace PidUpdaterLib.Tests
                 "Description=no command ends the list",
                 "Command=/bin/sh -c \"exit 9\"\nSuccessExitCode=0");
 
-            Assert.Equal(0, Run(updateIni));
+            Assert.Equal((int)UpdateResult.Success, Run(updateIni));
             Assert.Contains("Successfully loaded Step1", Log("Props"));
             Assert.DoesNotContain("Step3", Log("Props"));
         }
@@ -142,7 +142,7 @@ namespace PidUpdaterLib.Tests
         {
             AddUpdate("Bad", "NONE", step);
 
-            Assert.Equal(2, Run(updateIni));
+            Assert.Equal((int)UpdateResult.Error, Run(updateIni));
             Assert.Equal("INSTALLATIONERROR", Value("Bad", "Installed"));
             Assert.Contains("Failed to parse the PID file.", Log("Bad"));
         }
@@ -153,7 +153,7 @@ namespace PidUpdaterLib.Tests
             AddUpdate("Prog", "NONE", "Command=/bin/sh -c \"echo ran > ran.txt\"\nWorkingDirectory=" + dir,
                 "Command=/bin/mkdir bin\nSuccessExitCode=0\nWorkingDirectory=" + dir);
 
-            Assert.Equal(0, Run(updateIni));
+            Assert.Equal((int)UpdateResult.Success, Run(updateIni));
             Assert.Equal("ran", Text("ran.txt"));
             Assert.True(Directory.Exists(Path.Combine(dir, "bin")));
         }
@@ -166,7 +166,7 @@ namespace PidUpdaterLib.Tests
                 "Command=sleep 5\nTimeout=1",
                 "Command=/bin/sh -c \"echo ran > ran.txt\"\nWorkingDirectory=" + dir);
 
-            Assert.Equal(2, Run(updateIni));
+            Assert.Equal((int)UpdateResult.Error, Run(updateIni));
             string log = Log("Fail");
             Assert.Contains("exited with code 3 while 0 was expected", log);
             Assert.Contains("Continuing execution of PID file (StopOnError is false)", log);
@@ -184,7 +184,7 @@ namespace PidUpdaterLib.Tests
                 "Command=set UNIT s",
                 "Command=/bin/sh -c \"echo GREETING UNIT %PIDUPDATER_TEST% $PDIFILEFOLDER$ $PDIUPDATERFOLDER$ $VAMCLIENTFOLDER$ > vars.txt\"\nWorkingDirectory=$PDIFILEFOLDER$");
 
-            Assert.Equal(0, Run(updateIni));
+            Assert.Equal((int)UpdateResult.Success, Run(updateIni));
             string bin = AppContext.BaseDirectory.TrimEnd('/');
             Assert.Equal("hello world s from-env " + dir + " " + bin + " " + bin, Text("vars.txt"));
         }
@@ -200,7 +200,7 @@ namespace PidUpdaterLib.Tests
                 "Command=deleteini \"$PDIFILEFOLDER$/app.ini\" \"Other\" Gone",
                 "Command=deleteini $PDIFILEFOLDER$/app.ini Drop");
 
-            Assert.Equal(0, Run(updateIni));
+            Assert.Equal((int)UpdateResult.Success, Run(updateIni));
             IniUtils ini = new IniUtils(Path.Combine(dir, "app.ini"));
             Assert.Equal("Hello there", ini.ReadValue("My Section", "Key"));
             Assert.Equal("Kept", ini.ReadValue("Other", "Keep"));
@@ -223,7 +223,7 @@ namespace PidUpdaterLib.Tests
 
                 int exitCode = Run(updateIni);
                 peer.Kill();
-                Assert.Equal(0, exitCode);
+                Assert.Equal((int)UpdateResult.Success, exitCode);
                 Assert.Equal(lastProcessId + " " + peer.Id, Text("pids.txt"));
             }
         }
@@ -233,7 +233,7 @@ namespace PidUpdaterLib.Tests
         {
             AddUpdate("Svc", "NONE", "Command=startservice Spooler", "Command=stopservice spooler", "Command=stopservice Spooler");
 
-            Assert.Equal(0, Run(updateIni));
+            Assert.Equal((int)UpdateResult.Success, Run(updateIni));
             string log = Log("Svc");
             Assert.Contains("The service has been successfully started.", log);
             Assert.Contains("The service has been successfully stopped.", log);
@@ -249,7 +249,7 @@ namespace PidUpdaterLib.Tests
         {
             AddUpdate("Few", "NONE", "Command=" + command);
 
-            Assert.Equal(2, Run(updateIni));
+            Assert.Equal((int)UpdateResult.Error, Run(updateIni));
             Assert.Contains(message, Log("Few"));
         }
 
@@ -261,19 +261,19 @@ namespace PidUpdaterLib.Tests
                 "Command=exitandresume",
                 "Command=/bin/sh -c \"echo MARK > resumed.txt\"\nWorkingDirectory=" + dir);
 
-            Assert.Equal(3, Run(updateIni));
+            Assert.Equal((int)UpdateResult.ExitAndResume, Run(updateIni));
             Assert.Equal("INPROGRESS", Value("Resume", "Installed"));
             Assert.Equal("3", Value("Resume", "InstallStep"));
             Assert.False(File.Exists(Path.Combine(dir, "resumed.txt")));
 
-            Assert.Equal(0, Run(updateIni));
+            Assert.Equal((int)UpdateResult.Success, Run(updateIni));
             Assert.Equal("INSTALLED", Value("Resume", "Installed"));
             Assert.Equal("first", Text("resumed.txt"));
             Assert.Equal(2, Log("Resume").Split("Command Line Arguments:").Length - 1);
 
             File.Delete(updateIni);
             AddUpdate("Stop", "NONE", "Command=exit", "Command=/bin/sh -c \"echo ran > ran.txt\"\nWorkingDirectory=" + dir);
-            Assert.Equal(4, Run(updateIni));
+            Assert.Equal((int)UpdateResult.Exit, Run(updateIni));
             Assert.Equal("INSTALLED", Value("Stop", "Installed"));
             Assert.False(File.Exists(Path.Combine(dir, "ran.txt")));
         }
@@ -283,12 +283,12 @@ namespace PidUpdaterLib.Tests
         {
             AddUpdate("Retry", "NONE", "Command=onerrorresume 2 2", "Command=/bin/sh -c \"exit 1\"\nSuccessExitCode=0");
 
-            Assert.Equal(3, Run(updateIni));
+            Assert.Equal((int)UpdateResult.ExitAndResume, Run(updateIni));
             Assert.Equal("INPROGRESS", Value("Retry", "Installed"));
             Assert.Equal("2", Value("Retry", "InstallStep"));
             Assert.Equal("1", Value("Retry", "InstallCount"));
 
-            Assert.Equal(2, Run(updateIni));
+            Assert.Equal((int)UpdateResult.Error, Run(updateIni));
             Assert.Equal("INSTALLATIONERROR", Value("Retry", "Installed"));
             Assert.Equal("0", Value("Retry", "InstallStep"));
             Assert.Equal("0", Value("Retry", "InstallCount"));
